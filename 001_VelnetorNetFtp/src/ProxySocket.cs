@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Velnetor.Net.Sockets
 {
@@ -39,7 +40,29 @@ namespace Velnetor.Net.Sockets
 			socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			try
 			{
-				socket.Connect(host, port);
+				ProxyType type = (proxy == null) ? ProxyType.NO_PROXY : proxy.Type;
+				if (type == ProxyType.NO_PROXY)
+				{
+					socket.Connect(host, port);
+				}
+				else
+				{
+					// USER, SITE and OPEN proxies are ftp servers themselves: FtpClient names the
+					// host in its commands.
+					socket.Connect(proxy.Host, proxy.Port);
+					switch (type)
+					{
+						case ProxyType.CERN_PROXY:
+							ConnectHttp(host, port);
+							break;
+						case ProxyType.SOCKS4_PROXY:
+							ConnectSocks4(host, port);
+							break;
+						case ProxyType.SOCKS5_PROXY:
+							ConnectSocks5(host, port);
+							break;
+					}
+				}
 			}
 			catch
 			{
@@ -159,6 +182,122 @@ namespace Velnetor.Net.Sockets
 				offset += sent;
 				size -= sent;
 			}
+		}
+
+		/// <summary>
+		/// Asks an http proxy to tunnel to the host.  The reply's header is read up to its blank
+		/// line; what follows it stays in the buffer for the next read.
+		/// </summary>
+		private void ConnectHttp(String host, int port)
+		{
+			WriteLine(String.Format("CONNECT {0}:{1} HTTP/1.0", host, port));
+			WriteLine("");
+			String line = ReadLine();
+			if (line == null)
+				throw new ProxyException(ProxyStatus.NoData);
+			Match match = Regex.Match(line, "^HTTP/\\d\\.\\d (\\d)\\d\\d");
+			if (!match.Success)
+				throw new ProxyException(ProxyStatus.ProtocolError);
+			if (match.Groups[1].Value != "2")
+				throw new ProxyException(ProxyStatus.Refused);
+			while ((line = ReadLine()) != "")
+			{
+				if (line == null)
+					throw new ProxyException(ProxyStatus.NoData);
+			}
+		}
+
+		/// <summary>
+		/// Sends a SOCKS 4 CONNECT for the host's IPv4 address, with an empty user id.
+		/// </summary>
+		private void ConnectSocks4(String host, int port)
+		{
+			IPAddress address = Array.Find(Dns.GetHostAddresses(host), a => a.AddressFamily == AddressFamily.InterNetwork);
+			if (address == null)
+				throw new SocketException((int)SocketError.AddressFamilyNotSupported);
+			byte[] request = new byte[9];
+			request[0] = 4;
+			request[1] = 1;
+			request[2] = (byte)(port >> 8);
+			request[3] = (byte)port;
+			address.GetAddressBytes().CopyTo(request, 4);
+			Send(request, 0, request.Length);
+
+			// The reply's version is 0 and its code 90 when the request is granted.
+			byte[] reply = ReadBytes(8);
+			if (reply[0] != 0)
+				throw new ProxyException(ProxyStatus.ProtocolError);
+			if (reply[1] != 90)
+				throw new ProxyException(ProxyStatus.Refused);
+		}
+
+		/// <summary>
+		/// Offers a SOCKS 5 proxy no authentication, then sends a CONNECT for the host's address,
+		/// or its name when it is not an IPv4 address.
+		/// </summary>
+		private void ConnectSocks5(String host, int port)
+		{
+			Send(new byte[] { 5, 1, 0 }, 0, 3);
+			byte[] reply = ReadBytes(2);
+			if (reply[0] != 5)
+				throw new ProxyException(ProxyStatus.ProtocolError);
+			if (reply[1] != 0)
+				throw new ProxyException(ProxyStatus.Refused);
+
+			MemoryStream request = new MemoryStream();
+			request.Write(new byte[] { 5, 1, 0 }, 0, 3);
+			IPAddress address;
+			if (IPAddress.TryParse(host, out address) && address.AddressFamily == AddressFamily.InterNetwork)
+			{
+				request.WriteByte(1);
+				request.Write(address.GetAddressBytes(), 0, 4);
+			}
+			else
+			{
+				byte[] name = Encoding.ASCII.GetBytes(host);
+				request.WriteByte(3);
+				request.WriteByte((byte)name.Length);
+				request.Write(name, 0, name.Length);
+			}
+			request.WriteByte((byte)(port >> 8));
+			request.WriteByte((byte)port);
+			Send(request.ToArray(), 0, (int)request.Length);
+
+			reply = ReadBytes(4);
+			if (reply[0] != 5)
+				throw new ProxyException(ProxyStatus.ProtocolError);
+			if (reply[1] != 0)
+				throw new ProxyException(ProxyStatus.Refused);
+			// The bound address and port are read and dropped.
+			switch (reply[3])
+			{
+				case 1:
+					ReadBytes(4 + 2);
+					break;
+				case 3:
+					ReadBytes(ReadBytes(1)[0] + 2);
+					break;
+				case 4:
+					ReadBytes(16 + 2);
+					break;
+				default:
+					throw new ProxyException(ProxyStatus.ProtocolError);
+			}
+		}
+
+		/// <summary>
+		/// Reads exactly count bytes.
+		/// </summary>
+		private byte[] ReadBytes(int count)
+		{
+			byte[] data = new byte[count];
+			int length;
+			for (int offset = 0; offset < count; offset += length)
+			{
+				if ((length = Receive(data, offset, count - offset)) == 0)
+					throw new ProxyException(ProxyStatus.NoData);
+			}
+			return data;
 		}
 
 		private int ReadByte()

@@ -49,6 +49,16 @@ namespace Velnetor.Net.Sockets
 		/// <summary>
 		/// The connection ended before the expected data arrived.
 		/// </summary>
-		NoData
+		NoData,
+
+		/// <summary>
+		/// The proxy refused the connection.
+		/// </summary>
+		Refused,
+
+		/// <summary>
+		/// The proxy did not answer in its protocol.
+		/// </summary>
+		ProtocolError
 	}
 }
