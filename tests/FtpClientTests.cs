@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Velnetor.Net.Ftp;
 using Xunit;
@@ -154,6 +155,36 @@ namespace Velnetor.Tests
 			Assert.True(done.WaitOne(10000));
 			Assert.Equal(550, Assert.Throws<FtpException>(() => ftp.EndDeleteFile(result)).Response.Code);
 			ftp.Disconnect();
+		}
+
+		[Fact]
+		public void SendCommandAndReadResponseStayInStep()
+		{
+			FtpClient ftp = server.Connect();
+			ftp.SendCommand("NOOP");
+			Assert.Equal(200, ftp.ReadResponse().Code);
+			// FEAT's reply spans several lines; ReadResponse reads them all and gives the last.
+			ftp.SendCommand("FEAT");
+			FtpResponse feat = ftp.ReadResponse();
+			Assert.Equal(211, feat.Code);
+			Assert.False(feat.Dash);
+			ftp.SendCommand("NOOP");
+			Assert.Equal(200, ftp.ReadResponse().Code);
+			ftp.Disconnect();
+		}
+
+		[Fact]
+		public void GetFileWithARestartOffsetCompletesThePartialFile()
+		{
+			byte[] data = new byte[10000];
+			new Random(2).NextBytes(data);
+			File.WriteAllBytes(Path.Combine(server.Root, "resume.bin"), data);
+			String local = LocalFile(data.Take(4000).ToArray());
+
+			FtpClient ftp = server.Connect();
+			ftp.GetFile("resume.bin", local, 4000);
+			ftp.Disconnect();
+			Assert.Equal(data, File.ReadAllBytes(local));
 		}
 
 		[Fact]

@@ -807,9 +807,10 @@ namespace Velnetor.Net.Ftp
 		}
 
 		/// <summary>
-		/// Only the first line of a reply (depth 0) is checked against the expected codes. Deeper
-		/// calls keep reading while a line has Dash set or carries code 0. The response field ends
-		/// up holding the last line read, and callers parse that line afterwards.
+		/// Only the first line of a reply (depth 0) is checked against the expected codes, and an
+		/// expected code of 0 takes any reply. Deeper calls keep reading while a line has Dash set
+		/// or carries code 0. The response field ends up holding the last line read, and callers
+		/// parse that line afterwards.
 		/// </summary>
 		private void WaitResponse(int code1, int code2, int depth)
 		{
@@ -824,7 +825,7 @@ namespace Velnetor.Net.Ftp
 				
 					if (depth == 0)
 					{
-						if (response.Code != code1 && response.Code != code2)
+						if (code1 != 0 && response.Code != code1 && response.Code != code2)
 						{
 							throw new FtpException(response);
 						}
@@ -1003,12 +1004,19 @@ namespace Velnetor.Net.Ftp
 					}
 					// Modes above zero read an existing local file. A missing file throws before
 					// any data is sent.
-					using (FileStream file = new FileStream(local, (type > 0) ? FileMode.Open : FileMode.Create, (type > 0) ? FileAccess.Read : FileAccess.Write))
+					using (FileStream file = new FileStream(local, (type > 0 || restart > 0) ? FileMode.Open : FileMode.Create, (type > 0) ? FileAccess.Read : FileAccess.Write))
 					{
 						byte[] buf = new byte[4096];
 						int length, transfered = 0;
 						if (type == 0)
 						{
+							// A restarted download keeps the first restart bytes of the local file
+							// and writes the rest after them.
+							if (restart > 0)
+							{
+								file.SetLength(restart);
+								file.Seek(restart, SeekOrigin.Begin);
+							}
 							while ((length = socketData.Receive(buf, 0, buf.Length)) > 0)
 							{
 								transfered += length;
