@@ -19,9 +19,9 @@ namespace Velnetor.Tests
 			this.server = server;
 		}
 
-		private static String LocalFile(byte[] data)
+		private String LocalFile(byte[] data)
 		{
-			String path = Path.GetTempFileName();
+			String path = Path.Combine(server.Local, Path.GetRandomFileName());
 			File.WriteAllBytes(path, data);
 			return path;
 		}
@@ -65,7 +65,7 @@ namespace Velnetor.Tests
 		{
 			byte[] data = new byte[10000];
 			new Random(1).NextBytes(data);
-			String local = LocalFile(data), back = Path.GetTempFileName();
+			String local = LocalFile(data), back = LocalFile(new byte[0]);
 			FtpClient ftp = server.Connect();
 			long progress = 0;
 			ftp.Progress += (sender, total) => progress = total;

@@ -13,7 +13,7 @@ namespace Velnetor.Tests
 {
 	/// <summary>
 	/// A real ftp server, pyftpdlib under Debian's python3, on 127.0.0.1 and a free port, serving a
-	/// fresh temporary root that holds a file and a directory.
+	/// fresh temporary root that holds a file and a directory.  Local holds the tests' local files.
 	/// </summary>
 	public class FtpServer : IDisposable
 	{
@@ -21,6 +21,7 @@ namespace Velnetor.Tests
 		public const String Password = "secret";
 		public readonly int Port = FreePort();
 		public readonly String Root = NewDirectory();
+		public readonly String Local = NewDirectory();
 		private readonly Process process;
 
 		public FtpServer()
@@ -44,6 +45,7 @@ namespace Velnetor.Tests
 		{
 			Stop(process);
 			Directory.Delete(Root, true);
+			Directory.Delete(Local, true);
 		}
 
 		/// <summary>
