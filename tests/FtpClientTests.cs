@@ -174,6 +174,32 @@ namespace Velnetor.Tests
 		}
 
 		[Fact]
+		public void ARefusedActiveListingThrowsTheServersReply()
+		{
+			// The scripted server opens no data connection for a refused LIST, and answers PORT
+			// with a bare code.
+			Dictionary<String, String> replies = new Dictionary<String, String>();
+			replies["USER"] = "331 password please";
+			replies["PASS"] = "230 logged in";
+			replies["TYPE"] = "200 type set";
+			replies["PORT"] = "200";
+			replies["LIST"] = "550 no such directory";
+			int port;
+			Thread peer = FtpServer.Peer(replies, new List<String>(), out port);
+			FtpClient ftp = FtpServer.NewClient();
+			ftp.Connect("127.0.0.1", port, FtpServer.User, FtpServer.Password);
+			ftp.Passive = false;
+			IAsyncResult result = null;
+			AutoResetEvent done = new AutoResetEvent(false);
+			ftp.BeginGetList("missing", r => { result = r; done.Set(); }, null);
+
+			Assert.True(done.WaitOne(10000));
+			Assert.Equal(550, Assert.Throws<FtpException>(() => ftp.EndGetList(result)).Response.Code);
+			ftp.Disconnect();
+			peer.Join();
+		}
+
+		[Fact]
 		public void GetFileWithARestartOffsetCompletesThePartialFile()
 		{
 			byte[] data = new byte[10000];

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -67,6 +68,38 @@ namespace Velnetor.Tests
 		private static void Set(FtpClient ftp, String field, object value)
 		{
 			typeof(FtpClient).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(ftp, value);
+		}
+
+		/// <summary>
+		/// A scripted ftp peer for one connection on 127.0.0.1 and a free port.  It greets with 220,
+		/// records each command and answers it with the reply given for its first word, until the
+		/// client closes.
+		/// </summary>
+		public static Thread Peer(IDictionary<String, String> replies, List<String> received, out int port)
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			Thread peer = new Thread(() =>
+			{
+				using (TcpClient client = listener.AcceptTcpClient())
+				{
+					listener.Stop();
+					StreamReader reader = new StreamReader(client.GetStream());
+					StreamWriter writer = new StreamWriter(client.GetStream());
+					writer.AutoFlush = true;
+					writer.Write("220 ready\r\n");
+					String line;
+					while ((line = reader.ReadLine()) != null)
+					{
+						received.Add(line);
+						writer.Write(replies[line.Split(' ')[0]] + "\r\n");
+					}
+				}
+			});
+			peer.IsBackground = true;
+			peer.Start();
+			return peer;
 		}
 
 		public static String NewDirectory()

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -101,38 +102,26 @@ namespace Velnetor.Tests
 
 		[Theory]
 		[InlineData(ProxyType.USER_PROXY, "USER tester@ftp.example:21")]
-		[InlineData(ProxyType.SITE_PROXY, "SITE ftp.example")]
-		[InlineData(ProxyType.OPEN_PROXY, "OPEN ftp.example")]
-		public void FtpProxiesAreToldTheHostInACommand(ProxyType type, String command)
+		[InlineData(ProxyType.SITE_PROXY, "SITE ftp.example", "USER tester")]
+		[InlineData(ProxyType.OPEN_PROXY, "OPEN ftp.example", "USER tester")]
+		public void FtpProxiesAreToldTheHostInACommand(ProxyType type, params String[] commands)
 		{
 			// A scripted peer stands as the ftp proxy and records what the client sends it.
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
+			Dictionary<String, String> replies = new Dictionary<String, String>();
+			replies["SITE"] = replies["OPEN"] = "220 ftp.example ready";
+			replies["USER"] = "331 password please";
+			replies["PASS"] = "230 logged in";
 			List<String> received = new List<String>();
-			Thread peer = new Thread(() =>
-			{
-				using (TcpClient client = listener.AcceptTcpClient())
-				{
-					StreamReader reader = new StreamReader(client.GetStream());
-					StreamWriter writer = new StreamWriter(client.GetStream());
-					writer.AutoFlush = true;
-					writer.Write("220 proxy ready\r\n");
-					received.Add(reader.ReadLine());
-					writer.Write("331 password please\r\n");
-					received.Add(reader.ReadLine());
-					writer.Write("230 logged in\r\n");
-				}
-			});
-			peer.Start();
+			int port;
+			Thread peer = FtpServer.Peer(replies, received, out port);
 
 			FtpClient ftp = FtpServer.NewClient();
 			ftp.Proxy = proxies.Info(type);
-			ftp.Proxy.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			ftp.Proxy.Port = port;
 			ftp.Connect("ftp.example", 21, FtpServer.User, FtpServer.Password);
-			peer.Join();
-			listener.Stop();
 			ftp.Disconnect();
-			Assert.Equal(new[] { command, "PASS " + FtpServer.Password }, received);
+			peer.Join();
+			Assert.Equal(commands.Concat(new[] { "PASS " + FtpServer.Password }), received);
 		}
 
 		[Fact]

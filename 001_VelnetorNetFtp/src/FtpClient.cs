@@ -194,7 +194,8 @@ namespace Velnetor.Net.Ftp
 				WaitResponse(220);
 
 				// USER_PROXY packs the target host and port into the user name for the proxy. SITE
-				// and OPEN name the target in a command of their own.
+				// and OPEN name the target in a command of their own, and the user name follows
+				// once the proxy passes on the target's 220 greeting.
 				switch (proxy.Type)
 				{
 					case ProxyType.USER_PROXY:
@@ -202,16 +203,20 @@ namespace Velnetor.Net.Ftp
 						break;
 					case ProxyType.SITE_PROXY:
 						WriteCommand("SITE {0}", host);
+						WaitResponse(220);
+						WriteCommand("USER {0}", username);
 						break;
 					case ProxyType.OPEN_PROXY:
 						WriteCommand("OPEN {0}", host);
+						WaitResponse(220);
+						WriteCommand("USER {0}", username);
 						break;
 					default:
 						WriteCommand("USER {0}", username);
 						break;
 				}
 
-				// Every branch must get 331 here. A server that answers the first command with 230
+				// Every branch must get 331 after its USER. A server that answers USER with 230
 				// makes Connect throw.
 				WaitResponse(331);
 				WriteCommand("PASS {0}", password);
@@ -237,10 +242,13 @@ namespace Velnetor.Net.Ftp
 			{
 				WriteCommand("ABOR");
 				// ABOR is written without taking the lock so that it reaches the server while a
-				// transfer holds the lock. This empty lock then blocks until that operation
-				// returns, so its replies are read before the abort reply is.
-				lock(this) {}
-				WaitResponse(225, 226);
+				// transfer holds the lock. The lock then waits until that operation returns, so
+				// its replies are read before the abort reply is, and no other operation reads
+				// in between.
+				lock(this)
+				{
+					WaitResponse(225, 226);
+				}
 			}
 			else
 			{
@@ -485,7 +493,7 @@ namespace Velnetor.Net.Ftp
 			{
 				lock(this)
 				{
-					WriteCommand(command);
+					WriteCommand("{0}", command);
 				}
 			}
 			else
@@ -1007,7 +1015,8 @@ namespace Velnetor.Net.Ftp
 					using (FileStream file = new FileStream(local, (type > 0 || restart > 0) ? FileMode.Open : FileMode.Create, (type > 0) ? FileAccess.Read : FileAccess.Write))
 					{
 						byte[] buf = new byte[4096];
-						int length, transfered = 0;
+						int length;
+						long transfered = 0;
 						if (type == 0)
 						{
 							// A restarted download keeps the first restart bytes of the local file
@@ -1060,14 +1069,14 @@ namespace Velnetor.Net.Ftp
 				WaitResponse(200);
 				// A null pattern still sends "LIST " with a trailing space.
 				WriteCommand("LIST {0}", pattern == null ? "" : pattern);
-				// Unlike TransferFile, the data connection is accepted here before the 125/150
-				// reply is read.
+				// As in TransferFile, the 125/150 reply is read before the data connection is
+				// accepted, so a refused LIST throws instead of waiting for a connection.
+				WaitResponse(125, 150);
 				if (!passive)
 				{
 					socketData = socketListen.Accept();
 					socketListen.Close();
 				}
-				WaitResponse(125, 150);
 				try
 				{
 					ArrayList list = new ArrayList();

@@ -13,6 +13,8 @@ namespace Velnetor.Net.Ftp
             {
                 try
                 {
+                    // A bare code reads as one followed by a space and no text.
+                    response = response.PadRight(4);
                     // A dash after the code marks a line of a multi-line reply.
                     dash = (response.Substring(3, 1) == "-");
                     code = Convert.ToInt32(response.Substring(0, 3));
